@@ -263,6 +263,7 @@ namespace CPETools2
             process.Maximum = 100;
             // The bar restarts at 1 so a new run shows movement right away.
             process.Value = 1;
+            mPorocess_value = 0;
             ssid.Text = "";
             key.Text = "";
             htmodeText.Visibility = Visibility.Hidden;
