@@ -17,9 +17,9 @@ namespace CPETools2
             //读取DLL的名称//
 
             string path = assemblyName.Name + ".dll";
-            // A neutral-culture request maps to a plain "Name.dll"; a satellite request is looked
-            // up under a "culture\Name.dll" resource path.
-            if (!assemblyName.CultureInfo.Equals(System.Globalization.CultureInfo.InvariantCulture))
+            // A request with no culture or a neutral one maps to a plain "Name.dll"; a satellite
+            // request is looked up under a "culture\Name.dll" resource path.
+            if (assemblyName.CultureInfo != null && !assemblyName.CultureInfo.Equals(System.Globalization.CultureInfo.InvariantCulture))
             {
                 path = string.Format(@"{0}\{1}", assemblyName.CultureInfo, path);
             }

@@ -201,7 +201,7 @@ namespace CPETools2
                 else if(op_now == 1)
                 {
                     bool allfinished = true;
-                    foreach (ZenvaToAP.Helper.APClient m in m_APServer.Clients)
+                    foreach (ZenvaToAP.Helper.APClient m in local_m)
                     {
                         if (m.SupportCPE == "yes")
                         {
@@ -225,6 +225,7 @@ namespace CPETools2
                     if (allfinished || ProcessTimer_Tick_count > 200)
                     {
                         mProcessTimer.Stop();
+                        mPorocess_value = 0;
                         if(allfinished)
                         {
                             EntryStatus(RunningStatus.MATCH_SUCCESS);
@@ -263,7 +264,6 @@ namespace CPETools2
             process.Maximum = 100;
             // The bar restarts at 1 so a new run shows movement right away.
             process.Value = 1;
-            mPorocess_value = 0;
             ssid.Text = "";
             key.Text = "";
             htmodeText.Visibility = Visibility.Hidden;
@@ -449,9 +449,9 @@ namespace CPETools2
                     base_sta_mac = m.Serial;
                 }
             }
-            // Commands go to every CPE-capable client the server now knows, not just the ones in
-            // local_m, so devices rejected for their status are sent the command too.
-            foreach (APClient m in m_APServer.Clients)
+            // Commands go only to the devices of the last scan; those rejected for their status are
+            // left out.
+            foreach (APClient m in local_m)
             {
                 if (m.SupportCPE == "yes")
                 {
