@@ -9,7 +9,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace CPETools2
 {
@@ -55,7 +54,6 @@ namespace CPETools2
         {
             InitializeComponent();
             RunningLog.Document.Blocks.Clear();
-            Version executableVersion = Assembly.GetExecutingAssembly().GetName().Version;
             version.Text = "版本: v2.0." + "build" + System.IO.File.GetLastWriteTime(GetType().Assembly.Location).ToString("yyyyMMdd_HHmm");
             InitTimer();
             InitInf();
