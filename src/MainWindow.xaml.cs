@@ -365,8 +365,7 @@ namespace CPETools2
                 m_selectedInf = (NetworkInterface)scanInf.SelectedItem;
                 try
                 {
-                    var inface = (NetworkInterface)scanInf.SelectedItem;
-                    foreach (UnicastIPAddressInformation unicastIPAddressInformation in inface.GetIPProperties().UnicastAddresses)
+                    foreach (UnicastIPAddressInformation unicastIPAddressInformation in m_selectedInf.GetIPProperties().UnicastAddresses)
                     {
                         if (unicastIPAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork)
                         {
