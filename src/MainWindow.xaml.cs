@@ -436,14 +436,14 @@ namespace CPETools2
             process.Maximum = 100;
             process.Value = 1;
 
-            string  base_sta_mac = "";
+            string  base_sta_serial = "";
             // The base station is picked by Serial from the last scan; if none is marked,
-            // base_sta_mac stays empty and every device is sent the station role.
+            // base_sta_serial stays empty and every device is sent the station role.
             foreach (APClient m in local_m)
             {
                 if(m.Is_base_sta)
                 {
-                    base_sta_mac = m.Serial;
+                    base_sta_serial = m.Serial;
                 }
             }
             // Commands go only to the devices of the last scan; those rejected for their status are
@@ -452,7 +452,7 @@ namespace CPETools2
             {
                 if (m.SupportCPE == "yes")
                 {
-                    if (m.Serial == base_sta_mac)
+                    if (m.Serial == base_sta_serial)
                         m_APServer.SendCPEMATCH(m, "apwds", ssid, key, rejrssi, distance, rts, htmode);
                     else
                         m_APServer.SendCPEMATCH(m, "stawds", ssid, key, rejrssi, distance, rts, htmode);
